@@ -310,7 +310,7 @@ namespace EvdeLor
         private void Changed(string root, string file)
         {
             if (leaving || protectionPaused || Excluded(file)) return;
-            Path.GetFileName(file);
+            if (!Extensions.Contains(Path.GetExtension(file))) return;
             // The relative part is found by cutting off the root's length. Math.Min keeps
             // Substring in range when the path is shorter than the root.
             string relative = file.Substring(Math.Min(root.Length, file.Length));
