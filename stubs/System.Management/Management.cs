@@ -25,8 +25,8 @@ namespace System.Management
 
     public class ManagementBaseObject : IDisposable
     {
-        protected readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
-        internal ManagementBaseObject(Dictionary<string, object> properties) { if (properties != null) Properties = properties; }
+        protected readonly Dictionary<string, object> Properties;
+        internal ManagementBaseObject(Dictionary<string, object> properties) { Properties = properties; }
         public object this[string propertyName] { get { return Properties[propertyName]; } }
         public void Dispose() { }
     }
@@ -37,7 +37,7 @@ namespace System.Management
     public class ManagementObject : ManagementBaseObject
     {
         readonly int pid;
-        public ManagementObject(string path) : base(null)
+        public ManagementObject(string path) : base(new Dictionary<string, object>())
         {
             Options = new ObjectGetOptions();
             pid = int.Parse(Regex.Match(path, @"^Win32_Process\.Handle='(\d+)'$").Groups[1].Value, CultureInfo.InvariantCulture);
@@ -151,7 +151,7 @@ namespace System.Management
         {
             if (!running) return;
             running = false;
-            if (poller != Thread.CurrentThread) poller.Join();
+            poller.Join();
             var handler = Stopped;
             if (handler != null) handler(this, new StoppedEventArgs());
         }
