@@ -138,7 +138,8 @@ namespace ValtaRioEngine
     // The Exited handler only kills a child that already exists, so a parent that died before
     // Start is caught here. The throw leads to the catch block, which kills the child.
     if(parent.HasExited)throw new IOException("The calling application exited.");
-    child.PriorityClass=ProcessPriorityClass.BelowNormal;
+    // An engine that has already exited keeps its exit code rather than failing here.
+    try{child.PriorityClass=ProcessPriorityClass.BelowNormal;}catch(InvalidOperationException){}
     child.BeginOutputReadLine();
     child.BeginErrorReadLine();
             if(r.controlId!=null)
@@ -212,6 +213,8 @@ namespace ValtaRioEngine
      // The untimed wait also waits for the redirected streams to reach end-of-file, so all child
      // output is written before the metrics line.
      child.WaitForExit();
+     // CPU time is read once more after exit, so work after the last poll is counted too.
+     try{cpu=child.TotalProcessorTime.TotalMilliseconds;}catch(InvalidOperationException){}
      var summary=new {peakMemoryBytes=mem,peakPageMemoryBytes=pageMemory,cpuMilliseconds=cpu,
             elapsedMilliseconds=sw.ElapsedMilliseconds,logicalCpus=Environment.ProcessorCount,
       cpuBudgetPercent=r.cpuPercent,memoryBudgetMiB=r.memoryMiB};

@@ -35,6 +35,15 @@ namespace Program.Tests
             Assert.Equal(1536, metrics["memoryBudgetMiB"]);
         }
 
+        [Fact]
+        public void AnEngineThatExitsAtOnceKeepsItsOutputAndExitCode()
+        {
+            var run = Programs.Run(Exe, Request("echo out; exit 3"));
+            Assert.Equal(3, run.ExitCode);
+            Assert.Equal("out\n", run.Text);
+            Assert.StartsWith("ValtaRioMetrics: ", run.Error.Trim());
+        }
+
         [Theory]
         [InlineData(51, 1536, "Invalid engine request.")]
         [InlineData(25, 1921, "Invalid engine memory budget.")]
