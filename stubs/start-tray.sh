@@ -10,4 +10,4 @@ watched=$(cd "${2:-/tmp/valtario-watched}" && pwd)
 cat > "$data/launch.json" <<CONFIG
 {"dataDirectory":"$data","executable":"$here/valtario-app.sh","icon":"$here/valtario.ico","folders":["$watched"]}
 CONFIG
-exec mono "$here/../006_EvdeLor/bin/Debug/net48/EvdeLor.exe" --run "$data/launch.json"
+exec mono "$here/../EvdeLor/bin/Debug/net48/EvdeLor.exe" --run "$data/launch.json"

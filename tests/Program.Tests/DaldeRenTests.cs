@@ -11,7 +11,7 @@ namespace Program.Tests
 {
     public class DaldeRenTests
     {
-        static readonly string Exe = Programs.Exe("005_DaldeRen", "DaldeRen");
+        static readonly string Exe = Programs.Exe("DaldeRen", "DaldeRen");
         static readonly DateTime Start = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
         readonly BehaviourPolicy policy = new BehaviourPolicy();
 

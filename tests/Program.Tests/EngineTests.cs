@@ -10,7 +10,7 @@ namespace Program.Tests
 {
     public class EngineTests
     {
-        static readonly string Exe = Programs.Exe("001_ValtaRioEngine", "ValtaRioEngine");
+        static readonly string Exe = Programs.Exe("ValtaRioEngine", "ValtaRioEngine");
 
         static string Request(string script, string extra = null, int cpuPercent = 25, int memoryMiB = 0,
             string inputBase64 = null, string controlId = null)

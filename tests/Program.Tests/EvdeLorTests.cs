@@ -11,7 +11,7 @@ namespace Program.Tests
     /// <summary>Runs the tray resident on the X display of the test run, with the desktop-app stand-in.</summary>
     public class EvdeLorTests : IDisposable
     {
-        static readonly string Exe = Programs.Exe("006_EvdeLor", "EvdeLor");
+        static readonly string Exe = Programs.Exe("EvdeLor", "EvdeLor");
         readonly string data = Programs.TempDirectory(), watched = Programs.TempDirectory();
         Process resident;
 

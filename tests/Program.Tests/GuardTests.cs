@@ -5,7 +5,7 @@ namespace Program.Tests
 {
     public class GuardTests
     {
-        static readonly string Exe = Programs.Exe("002_ValtaRioGuard", "ValtaRioGuard");
+        static readonly string Exe = Programs.Exe("ValtaRioGuard", "ValtaRioGuard");
 
         [Theory]
         [InlineData("{\"file\":\"/tmp/report.txt\",\"parentPid\":1}", "Choose a regular local .exe file.")]

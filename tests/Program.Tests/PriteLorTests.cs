@@ -10,7 +10,7 @@ namespace Program.Tests
 {
     public class PriteLorTests
     {
-        static readonly string Exe = Programs.Exe("003_PriteLor", "PriteLor");
+        static readonly string Exe = Programs.Exe("PriteLor", "PriteLor");
         const string Id = "6f1c3b0e-1d2a-4b3c-9d4e-5f6a7b8c9d0e";
         readonly string data = Programs.TempDirectory();
 

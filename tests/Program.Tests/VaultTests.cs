@@ -10,7 +10,7 @@ namespace Program.Tests
 {
     public class VaultTests
     {
-        static readonly string Exe = Programs.Exe("004_PrineRia", "PrineRia");
+        static readonly string Exe = Programs.Exe("PrineRia", "PrineRia");
         static readonly byte[] Content = Encoding.UTF8.GetBytes("MZ quarantined sample content");
         readonly string vault = Programs.TempDirectory();
 
