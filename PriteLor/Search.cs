@@ -31,42 +31,42 @@ namespace PriteLor {
             if (info.Length > 32 * 1024 || (info.Attributes & FileAttributes.ReparsePoint) != 0) {
                 throw new IOException("Search preferences are unavailable.");
             }
-            var serialized = Json.Deserialize<Dictionary<string, object>>(
+            var decoded = Json.Deserialize<Dictionary<string, object>>(
                 File.ReadAllText(file, Encoding.UTF8));
             // The provider has to be one of the fixed names in Providers (the match is
             // case-sensitive) and "enabled" has to be a real JSON boolean; anything else is
             // reported as invalid.
-            if (serialized == null || !serialized.ContainsKey("enabled") ||
-                !(serialized["enabled"] is bool) || !serialized.ContainsKey("provider") ||
-                !(serialized["provider"] is string) ||
-                !Providers.Contains((string)serialized["provider"])) {
+            if (decoded == null || !decoded.ContainsKey("enabled") ||
+                !(decoded["enabled"] is bool) || !decoded.ContainsKey("provider") ||
+                !(decoded["provider"] is string) ||
+                !Providers.Contains((string)decoded["provider"])) {
                 throw new IOException("Invalid search preferences.");
             }
             return new {
-                enabled = (bool)serialized["enabled"],
-                provider = (string)serialized["provider"],
+                enabled = (bool)decoded["enabled"],
+                provider = (string)decoded["provider"],
                 allowCacheFallback = false
             };
         }
 
         private static void Registration(bool remove) {
-            string host = Assembly.GetExecutingAssembly().Location;
-            string wrapperDir = Path.Combine(Data, "search-host");
+            string hostPath = Assembly.GetExecutingAssembly().Location;
+            string manifestDirectory = Path.Combine(Data, "search-host");
             // The manifest directory is created only when registering; removal deletes registry
             // keys and leaves the files in place.
-            if (!remove) Directory.CreateDirectory(wrapperDir);
+            if (!remove) Directory.CreateDirectory(manifestDirectory);
             foreach (string root in RegistryRoots) {
                 bool firefox = root.EndsWith("Mozilla", StringComparison.Ordinal);
                 // Chromium browsers share one manifest with allowed_origins, while Firefox gets
                 // its own with allowed_extensions, because each family reads a different key.
-                string wrapper = Path.Combine(wrapperDir, firefox ? "firefox.json" : "chromium.json");
+                string manifestPath = Path.Combine(manifestDirectory, firefox ? "firefox.json" : "chromium.json");
                 string key = root + @"\NativeMessagingHosts\" + Host;
                 // An existing registration that points at a different manifest makes both register
                 // and unregister throw, which leaves another host's key untouched. The comparison
                 // ignores case because Windows paths are case-insensitive.
                 using (var existing = Registry.CurrentUser.OpenSubKey(key)) {
                     string value = existing == null ? null : existing.GetValue("") as string;
-                    if (value != null && !string.Equals(value, wrapper,
+                    if (value != null && !string.Equals(value, manifestPath,
                         StringComparison.OrdinalIgnoreCase)) {
                         throw new IOException("A different search host registration already exists.");
                     }
@@ -77,16 +77,16 @@ namespace PriteLor {
                 }
                 var manifest = new Dictionary<string, object> {
                     { "name", Host }, { "description", "WWAV search preferences and local download scan queue" },
-                    { "path", host }, { "type", "stdio" }
+                    { "path", hostPath }, { "type", "stdio" }
                 };
                 if (firefox) manifest.Add("allowed_extensions", new[] { "search@valtario.local" });
                 else manifest.Add("allowed_origins", new[] {
                     "chrome-extension://EXTENSION_ID_PLACEHOLDER/" });
                 // The manifest is written as UTF-8 without a BOM, and each Chromium-family root
                 // rewrites the same chromium.json with identical content.
-                File.WriteAllText(wrapper, Json.Serialize(manifest), new UTF8Encoding(false));
+                File.WriteAllText(manifestPath, Json.Serialize(manifest), new UTF8Encoding(false));
                 using (var created = Registry.CurrentUser.CreateSubKey(key)) {
-                    created.SetValue("", wrapper, RegistryValueKind.String);
+                    created.SetValue("", manifestPath, RegistryValueKind.String);
                 }
             }
         }
@@ -291,7 +291,7 @@ namespace PriteLor {
                     // 100 applies to all pending work and not just finished requests.
                     if (Directory.GetFiles(incoming).Length >= 100)
                         throw new IOException("The download queue is full. Run a folder scan for remaining downloads.");
-                    var request2 = new {
+                    var job = new {
                         schemaVersion = 1, id = id, filePath = file, fileSize = info.Length,
                         fileLastWriteTime = info.LastWriteTimeUtc.ToString("o"),
                         requestedAt = DateTime.UtcNow.ToString("o")
@@ -304,7 +304,7 @@ namespace PriteLor {
                         using (var output = new FileStream(
                             temp,
                             FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                            byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(request2));
+                            byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(job));
                             output.Write(bytes, 0, bytes.Length);
                         }
                         File.Move(temp, final);
@@ -420,14 +420,14 @@ namespace PriteLor {
                     if (Directory.GetFiles(incoming).Length >= 20) throw new IOException("Website check queue is full.");
                     // AbsoluteUri stores the normalized form, so scheme and host are lowercase and
                     // the default port is dropped.
-                    var request2 = new { schemaVersion = 1, id = id, url = uri.AbsoluteUri,
+                    var job = new { schemaVersion = 1, id = id, url = uri.AbsoluteUri,
                         requestedAt = DateTime.UtcNow.ToString("o") };
                     string temp = Path.Combine(incoming, id + ".tmp");
                     try {
                         using (var output = new FileStream(
                             temp,
                             FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                            byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(request2));
+                            byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(job));
                             output.Write(bytes, 0, bytes.Length);
                         }
                         File.Move(temp, final);
