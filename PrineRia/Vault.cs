@@ -20,8 +20,8 @@ namespace PrineRia
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true, EntryPoint="SetFileInformationByHandle")]
         private static extern bool SetFileInformationByHandle(Microsoft.Win32.SafeHandles.SafeFileHandle handle, int kind, ref int data, uint size);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError=true, EntryPoint="GetFileInformationByHandle")]
-        private static extern bool GetFileInformationByHandle(Microsoft.Win32.SafeHandles.SafeFileHandle handle, out FileInfo info);
-        private struct FileInfo { public uint attributes; public System.Runtime.InteropServices.ComTypes.FILETIME creation, access, write; public uint volume, sizeHigh, sizeLow, links, indexHigh, indexLow; }
+        private static extern bool GetFileInformationByHandle(Microsoft.Win32.SafeHandles.SafeFileHandle handle, out HandleFileInformation info);
+        private struct HandleFileInformation { public uint attributes; public System.Runtime.InteropServices.ComTypes.FILETIME creation, access, write; public uint volume, sizeHigh, sizeLow, links, indexHigh, indexLow; }
 
         private static string Hex(byte[] value)
         {
@@ -114,7 +114,7 @@ namespace PrineRia
                 {
                     while (remain > 0)
                     {
-                        int step = input.Read(buffer, 0, (int)Math.Min((long)buffer.Length, remain));
+                        int step = input.Read(buffer, 0, (int)Math.Min(buffer.Length, remain));
                         if (step == 0) throw new EndOfStreamException();
                         hmac.TransformBlock(buffer, 0, step, null, 0);
                         remain -= step;
@@ -140,11 +140,11 @@ namespace PrineRia
             // deletion. ShareRead blocks writers between hashing and encryption. OpenReparsePoint
             // opens a link itself rather than its target.
             const uint GenericRead = 0x80000000, DeleteAccess = 0x00010000, OpenExisting = 3, ShareRead = 1, OpenReparsePoint = 0x00200000;
-            const int DeleteAttr = 4;
+            const int FileDispositionInfo = 4;
             using (var source = CreateFile(file, GenericRead | DeleteAccess, ShareRead, IntPtr.Zero, OpenExisting, OpenReparsePoint, IntPtr.Zero))
             {
                 if (source.IsInvalid) throw new IOException("The file is in use or cannot be locked for quarantine.");
-                FileInfo info;
+                HandleFileInformation info;
                 // More than one hard link would leave the content reachable under another name.
                 // The mask rejects directories and reparse points.
                 if (!GetFileInformationByHandle(source, out info) || info.links != 1 || (info.attributes & 0x410) != 0)
@@ -192,10 +192,10 @@ namespace PrineRia
                         // The item only appears under its final name once it is complete. If
                         // anything throws earlier, the finally block removes the temp file.
                         File.Move(temp, item);
-                        int dispose = 1;
+                        int deleteFile = 1;
                         // Class 4 is FileDispositionInfo. The original is removed when this handle
                         // closes. If this fails, the encrypted copy is still kept and reported.
-                        bool deleted = SetFileInformationByHandle(source, DeleteAttr, ref dispose, 4);
+                        bool deleted = SetFileInformationByHandle(source, FileDispositionInfo, ref deleteFile, 4);
                         return new { id, quarantined = deleted, file, sha256 = computed, signature = request.signature, warning = deleted ? "Quarantined" : "Encrypted recovery copy saved; the original could not be removed." };
                     }
                     finally { Array.Clear(key, 0, key.Length); if (File.Exists(temp)) File.Delete(temp); }
@@ -228,7 +228,7 @@ namespace PrineRia
                         using (CryptoStream decrypted = new CryptoStream(output, aes.CreateDecryptor(), CryptoStreamMode.Write, true))
                         {
                             byte[] buffer = new byte[65536]; long remain = length;
-                            while (remain > 0) { int step = input.Read(buffer, 0, (int)Math.Min((long)buffer.Length, remain)); if (step == 0) throw new EndOfStreamException(); decrypted.Write(buffer, 0, step); remain -= step; }
+                            while (remain > 0) { int step = input.Read(buffer, 0, (int)Math.Min(buffer.Length, remain)); if (step == 0) throw new EndOfStreamException(); decrypted.Write(buffer, 0, step); remain -= step; }
                             // With CBC padding, a wrong key or truncated data throws here instead
                             // of producing output.
                             decrypted.FlushFinalBlock();
