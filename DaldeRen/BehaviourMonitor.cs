@@ -8,7 +8,6 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using DaldeRen;
 
 namespace DaldeRen {
  public sealed class Observation { public int pid, parentPid; public long startedTicks; public string image, command; public DateTime observed; }
