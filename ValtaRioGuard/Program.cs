@@ -271,11 +271,11 @@ namespace ValtaRioGuard
                         // file is hashed again before resuming. This ties the image being started
                         // to the approved fingerprint.
                         stream.Position = 0;
-                        string reprobe;
+                        string rehash;
                         using (var sha = SHA256.Create())
-                            reprobe = BitConverter.ToString(sha.ComputeHash(stream))
+                            rehash = BitConverter.ToString(sha.ComputeHash(stream))
                                 .Replace("-", "").ToLowerInvariant();
-                        if (reprobe != hash)
+                        if (rehash != hash)
                             throw new IOException("Executable content changed; the suspended process was blocked.");
                         if (parent.HasExited || ResumeThread(process.thread) == uint.MaxValue)
                             throw new IOException("The process could not be resumed.");
