@@ -98,34 +98,34 @@ namespace ValtaRioEngine
     {
      Console.InputEncoding=new UTF8Encoding(false);
      Console.OutputEncoding=new UTF8Encoding(false);
-     var r=new JavaScriptSerializer().Deserialize<Request>(Console.ReadLine());
-     if(r==null || !Path.IsPathRooted(r.executable) || r.cpuPercent<1 || r.cpuPercent>50)
+     var request=new JavaScriptSerializer().Deserialize<Request>(Console.ReadLine());
+     if(request==null || !Path.IsPathRooted(request.executable) || request.cpuPercent<1 || request.cpuPercent>50)
       throw new IOException("Invalid engine request.");
      // Zero selects the default budget, which must then still fall within 1536–1920 MiB.
-     if(r.memoryMiB==0) r.memoryMiB=1536;
-     if(r.memoryMiB<1536 || r.memoryMiB>1920) throw new IOException("Invalid engine memory budget.");
-     parent=Process.GetProcessById(r.parentPid);
+     if(request.memoryMiB==0) request.memoryMiB=1536;
+     if(request.memoryMiB<1536 || request.memoryMiB>1920) throw new IOException("Invalid engine memory budget.");
+     parent=Process.GetProcessById(request.parentPid);
         parent.EnableRaisingEvents=true;
         parent.Exited+=delegate{ try{ if(child!=null && !child.HasExited)child.Kill(); }catch{} };
     job=CreateJobObject(IntPtr.Zero,null);
     if(job==IntPtr.Zero) throw new IOException("Cannot create engine job.");
-    var l=new Limits();
+    var limits=new Limits();
     // kill-on-close | job memory | process memory
-    l.basic.flags=0x2000|0x0200|0x0100;
+    limits.basic.flags=0x2000|0x0200|0x0100;
     // Example: 1536 MiB is 1,610,612,736 bytes. The job-wide cap is the same, so all processes in
     // the job share the one budget.
-    l.processMemory=(UIntPtr)((ulong)r.memoryMiB*1024*1024);
-    l.jobMemory=l.processMemory;
-    Set(job,9,l);
+    limits.processMemory=(UIntPtr)((ulong)request.memoryMiB*1024*1024);
+    limits.jobMemory=limits.processMemory;
+    Set(job,9,limits);
     // Kind 15 sets CPU rate control, where 0x1 enables it and 0x4 makes it a hard cap. The rate is
     // in hundredths of a percent, so 25% gives 2500.
     Set(job,15,
-     new Cpu{flags=0x1|0x4,rate=(uint)(r.cpuPercent*100)});
+     new Cpu{flags=0x1|0x4,rate=(uint)(request.cpuPercent*100)});
     var text=new StringBuilder();
-    foreach(string a in r.arguments)text.Append(Quote(a)).Append(' ');
-    child=new Process{StartInfo=new ProcessStartInfo(r.executable,text.ToString())
+    foreach(string a in request.arguments)text.Append(Quote(a)).Append(' ');
+    child=new Process{StartInfo=new ProcessStartInfo(request.executable,text.ToString())
      {UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,
-            RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=(r.inputBase64!=null),
+            RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=(request.inputBase64!=null),
       StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8}};
     // Drain both streams before waiting. Waiting first can deadlock when
     // analysis output is larger than the OS pipe buffer.
@@ -142,10 +142,10 @@ namespace ValtaRioEngine
     try{child.PriorityClass=ProcessPriorityClass.BelowNormal;}catch(InvalidOperationException){}
     child.BeginOutputReadLine();
     child.BeginErrorReadLine();
-            if(r.controlId!=null)
+            if(request.controlId!=null)
             {
                 Guid controlId;
-                if(!Guid.TryParseExact(r.controlId,"D",out controlId)) throw new IOException("Invalid scan control channel.");
+                if(!Guid.TryParseExact(request.controlId,"D",out controlId)) throw new IOException("Invalid scan control channel.");
                 new System.Threading.Thread(delegate()
                 {
                     try
@@ -170,7 +170,7 @@ namespace ValtaRioEngine
                                     if(status<0) throw new IOException("Scan pause/resume failed ("+status.ToString("X8")+").");
                                     paused=pause;
                                 }
-                                Console.Error.WriteLine("ValtaRioControl:"+r.controlId+":"+(paused?"paused":"running"));
+                                Console.Error.WriteLine("ValtaRioControl:"+request.controlId+":"+(paused?"paused":"running"));
                             }
                         }
                         lock(controlLock) if(!closing && !child.HasExited) child.Kill();
@@ -180,20 +180,20 @@ namespace ValtaRioEngine
                         lock(controlLock)
                         {
                             if(closing)return;
-                            Console.Error.WriteLine("ValtaRioControl:"+r.controlId+":error");
+                            Console.Error.WriteLine("ValtaRioControl:"+request.controlId+":error");
                             Console.Error.WriteLine("ValtaRio engine control: "+ex.Message);
                             try{if(!child.HasExited)child.Kill();}catch{}
                         }
                     }
                 }){IsBackground=true}.Start();
             }
-            if(r.inputBase64!=null)
+            if(request.inputBase64!=null)
             {
                 // A malformed payload throws here and ends in the kill-and-70 path.
-                byte[] input=Convert.FromBase64String(r.inputBase64);
-                Stream p=child.StandardInput.BaseStream;
+                byte[] input=Convert.FromBase64String(request.inputBase64);
+                Stream pipe=child.StandardInput.BaseStream;
                 // Closing the pipe gives the child end-of-input.
-                p.Write(input,0,input.Length);p.Flush();p.Close();
+                pipe.Write(input,0,input.Length);pipe.Flush();pipe.Close();
             }
      // Short polls record peak usage; the job object remains the hard cap.
      long mem=0,pageMemory=0;
@@ -217,7 +217,7 @@ namespace ValtaRioEngine
      try{cpu=child.TotalProcessorTime.TotalMilliseconds;}catch(InvalidOperationException){}
      var summary=new {peakMemoryBytes=mem,peakPageMemoryBytes=pageMemory,cpuMilliseconds=cpu,
             elapsedMilliseconds=sw.ElapsedMilliseconds,logicalCpus=Environment.ProcessorCount,
-      cpuBudgetPercent=r.cpuPercent,memoryBudgetMiB=r.memoryMiB};
+      cpuBudgetPercent=request.cpuPercent,memoryBudgetMiB=request.memoryMiB};
      Console.Error.WriteLine("ValtaRioMetrics: "+new JavaScriptSerializer().Serialize(summary));
      return child.ExitCode;
     }catch(Exception x)
